@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 internal static class Program {
@@ -93,8 +94,11 @@ internal static class Program {
         info.RedirectStandardOutput = true;
         info.RedirectStandardError = true;
         using (Process p = Process.Start(info)) {
+            // Standard error is read alongside standard output, so neither pipe can fill and
+            // stall PowerShell while the other is being read.
+            Task<string> errorRead = p.StandardError.ReadToEndAsync();
             output = p.StandardOutput.ReadToEnd();
-            error = p.StandardError.ReadToEnd();
+            error = errorRead.Result;
             p.WaitForExit();
             return p.ExitCode;
         }
